@@ -1,0 +1,10 @@
+namespace DraviFen
+{
+    public enum RestoreExistFileOption
+    {
+        rename_new,
+        rename_old,
+        overwrite,
+        skip
+    }
+}

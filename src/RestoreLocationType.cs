@@ -1,0 +1,7 @@
+namespace DraviFen
+{
+    public enum RestoreLocationType
+    {
+        original, downloads, desktop, other
+    }
+}

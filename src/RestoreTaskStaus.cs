@@ -1,0 +1,7 @@
+namespace DraviFen
+{
+    public enum RestoreTaskStaus
+    {
+        created, discovering, discover_failed, processing, process_failed, completed 
+    }
+}
