@@ -1050,8 +1050,8 @@ namespace DraviFen
 
          /// <summary>
          /// Context is a small pipe-separated text. It is 0 when paused, 2|progress|summary while
-         /// TaskProcessor is in the Upload state, and 1|next backup time otherwise. Pause is
-         /// checked first, so a paused set reports 0 even during an upload.
+         /// TaskProcessor's run is processing, and 1|next backup time otherwise. Pause is
+         /// checked first, so a paused set reports 0 even during a run.
          /// </summary>
          public Result PollBackupSetRun(string SetId)
          {
@@ -1074,7 +1074,7 @@ namespace DraviFen
                  {
                      rt.Context = "0";
                  }
-                 else if (bs.TaskProcessor.BackupTaskStatus == GladBackupTaskStatus.Upload)
+                 else if (bs.TaskProcessor.BackupTaskStatus == GladBackupTaskStatus.STATUS_PROCESSING)
                  {
                      // The summary uses &nbsp; pairs for spacing. With progress 40, 10 total, 4
                      // processed and 1 failed, Context is 2|40|Total Changes:10&nbsp;&nbsp;Changes
@@ -1129,7 +1129,7 @@ namespace DraviFen
                  BackupScheduleSettings bss = BackupScheduleSettings.FromString(Ps[1]);
 
                  //Suppose device id has been changed
-                 bs.DeviceId = ClientCtrl.InstanceId;
+                 bs.DeviceId = ClientOSEnv.InstanceId;
 
                  // Before the set and schedule are linked both ways, the set's DeviceId is
                  // overwritten with this client's InstanceId, whatever the incoming JSON said.

@@ -26,7 +26,7 @@ namespace DraviFen
         }
         public static BackupScheduleSettings LoadScheduleSettings(BackupSet bs)
         {
-            string s = PelleNex.CSSettings.GetSingleUserSetting(bs.SetId.ToString(), "backup_schedule_settings");
+            string s = GladCoreLib.CSSettings.GetSingleUserSetting(bs.SetId.ToString(), "backup_schedule_settings");
             if (string.IsNullOrEmpty(s)) return new BackupScheduleSettings(bs);
             BackupScheduleSettings settings = FromString(s);
             if (settings == null) return new BackupScheduleSettings(bs);
@@ -35,14 +35,14 @@ namespace DraviFen
         }
         public void Delete()
         {
-            PelleNex.CSSettings.DeleteCloudUserSetting(mBackupSet.SetId.ToString(),"backup_schedule_settings", false);
+            GladCoreLib.CSSettings.DeleteCloudUserSetting(mBackupSet.SetId.ToString(),"backup_schedule_settings", false);
         }
         public bool Save(bool ForceSync)
         {
             if( mBackupSet.TaskProcessor != null )
                 mBackupSet.TaskProcessor.SetRunningTime(false);
             string s = GetString();
-            return PelleNex.CSSettings.AddOrUpdateCloudUserSetting(mBackupSet.SetId.ToString(), s, "backup_schedule_settings", ForceSync);
+            return GladCoreLib.CSSettings.AddOrUpdateCloudUserSetting(mBackupSet.SetId.ToString(), s, "backup_schedule_settings", ForceSync);
         }
     }
 }

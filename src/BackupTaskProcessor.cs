@@ -8,6 +8,7 @@ namespace DraviFen
     using System.Threading;
 
     using GladCoreLib;
+    using user;
 
     [DataContract(Namespace = "")]
     public class BackupTaskProcessor : BackupTaskProcessorBase, AsyncTaskHandlerInterface

@@ -10,7 +10,7 @@ namespace DraviFen
 	[DataContract(Namespace = "")]
 	public class BackupTaskProcessorBase
 	{
-		private GladBackupStatus mBackupStatus = GladBackupStatus.BACKUP_SCHEDULE_OFF;
+		private GladBackupStatus mBackupStatus = GladBackupStatus.INITIAL_STATUS;
 
 		private int mFullBackupDays = 0;
 		private DateTime mLastFullBackupTime = DateTime.Now;

@@ -4,7 +4,7 @@ using System.Net;
 using System.Runtime.Serialization;
 
 using user;
-using PelleNex;
+using GladCoreLib;
 
 namespace DraviFen
 {
@@ -16,7 +16,7 @@ namespace DraviFen
         {
             mBackupSet = bs;
             TaskRunId = Guid.NewGuid().ToString();
-            this.BackupTaskStatus = TorvoMex.STATUS_CREATED;
+            this.BackupTaskStatus = GladBackupTaskStatus.STATUS_CREATED;
         }
         public string DisplayLastStartTime
         {
@@ -46,11 +46,11 @@ namespace DraviFen
         {
             get
             {
-                if( BackupTaskStatus == TorvoMex.STATUS_SUCCESS )
+                if( BackupTaskStatus == GladBackupTaskStatus.STATUS_SUCCESS )
                 {
                     return WebUtility.HtmlDecode( "&#XF9;" );
                 }
-                if (BackupTaskStatus == TorvoMex.STATUS_ERROR)
+                if (BackupTaskStatus == GladBackupTaskStatus.STATUS_ERROR)
                 {
                     return WebUtility.HtmlDecode("&#X10F;");
                 }
@@ -61,11 +61,11 @@ namespace DraviFen
         {
             get
             {
-                if (BackupTaskStatus == TorvoMex.STATUS_SUCCESS)
+                if (BackupTaskStatus == GladBackupTaskStatus.STATUS_SUCCESS)
                 {
                     return "#00A000";
                 }
-                if (BackupTaskStatus == TorvoMex.STATUS_ERROR)
+                if (BackupTaskStatus == GladBackupTaskStatus.STATUS_ERROR)
                 {
                     return "#A00000";
                 }
@@ -129,7 +129,7 @@ namespace DraviFen
         }
         public void StartProcess()
         {
-            this.BackupTaskStatus = TorvoMex.STATUS_PROCESSING;
+            this.BackupTaskStatus = GladBackupTaskStatus.STATUS_PROCESSING;
             this.StartTime = DateTime.Now;
         }
         public void EndProcess( user.Result r )
@@ -137,17 +137,17 @@ namespace DraviFen
             this.EndTime = DateTime.Now;
             if (r == null)
             {
-                this.BackupTaskStatus = TorvoMex.STATUS_ERROR;
+                this.BackupTaskStatus = GladBackupTaskStatus.STATUS_ERROR;
                 this.CurrentStatus = "Failed";
             }
             else if (r.Success == false)
             {
-                this.BackupTaskStatus = TorvoMex.STATUS_ERROR;
+                this.BackupTaskStatus = GladBackupTaskStatus.STATUS_ERROR;
                 this.CurrentStatus = "Failed:" + r.Reason;
             }
             else
             {
-                this.BackupTaskStatus = TorvoMex.STATUS_SUCCESS;
+                this.BackupTaskStatus = GladBackupTaskStatus.STATUS_SUCCESS;
             }
             this.Save();
         }

@@ -317,7 +317,7 @@ namespace DraviFen
             String serializedString = Newtonsoft.Json.JsonConvert.SerializeObject(this, Newtonsoft.Json.Formatting.Indented,
                             new Newtonsoft.Json.JsonSerializerSettings
                             {
-                                DefaultValueHandling = Newtonsoft.Json.DefaultValueHandling.Ignore
+                                DefaultValueHandling = Newtonsoft.Json.DefaultValueHandling.Include
                             });
 
             
@@ -749,7 +749,7 @@ namespace DraviFen
 
             long TotalAssigned = 0;
             long TotalFinished = 0;
-            mSubTaskMgr.GetTaskStat(user.SubtaskStatus.created.ToString(), ref TotalPending, ref TotalActive, ref TotalCompleted);
+            mSubTaskMgr.GetTaskStat(user.SubtaskStatus.Pending.ToString(), ref TotalPending, ref TotalActive, ref TotalCompleted);
             mSubTaskMgr.GetNonPeningTaskStat(ref TotalAssigned, ref TotalAssigned, ref TotalFinished);
 
 
@@ -777,7 +777,7 @@ namespace DraviFen
 
 
                 // recompute status
-                mSubTaskMgr.GetTaskStat(user.SubtaskStatus.created.ToString(), ref TotalPending, ref TotalActive, ref TotalCompleted);
+                mSubTaskMgr.GetTaskStat(user.SubtaskStatus.Pending.ToString(), ref TotalPending, ref TotalActive, ref TotalCompleted);
                 mSubTaskMgr.GetNonPeningTaskStat(ref TotalAssigned, ref TotalAssigned, ref TotalFinished);
                 SyncWithDB(TotalCompleted + TotalFinished, TotalFinished);
 
@@ -803,7 +803,7 @@ namespace DraviFen
             {
 
 
-                SubTaskArray = mSubTaskMgr.GetSubTasks(user.SubtaskStatus.created.ToString(), CurrentID, TotalAssigned);
+                SubTaskArray = mSubTaskMgr.GetSubTasks(user.SubtaskStatus.Pending.ToString(), CurrentID, TotalAssigned);
 
                 if (SubTaskArray == null)
                 {
@@ -843,7 +843,7 @@ namespace DraviFen
                 long NextID = CurrentID + BatchSize;
 
                 AuditI("Process", "query:" + CurrentID + " - " + NextID);
-                SubTaskArray = mSubTaskMgr.GetSubTasks(user.SubtaskStatus.created.ToString(), CurrentID, NextID);
+                SubTaskArray = mSubTaskMgr.GetSubTasks(user.SubtaskStatus.Pending.ToString(), CurrentID, NextID);
 
 
                 // process subtasks
@@ -898,7 +898,7 @@ namespace DraviFen
             if (subtasks.Count != 0)
             {
                 foreach (user.GladSubtask gt in subtasks)
-                    gt.Status = user.SubtaskStatus.running.ToString(); ;
+                    gt.Status = user.SubtaskStatus.Running.ToString(); ;
 
                 mSubTaskMgr.UpdateSubtaskStatus(subtasks);
 
@@ -973,14 +973,14 @@ namespace DraviFen
             // Log finish status
             if (opResult == false)
             {
-                gt.Status = user.SubtaskStatus.failed.ToString();
+                gt.Status = user.SubtaskStatus.Failed.ToString();
             }
             else
             {
                 this.OnSingleFileRestored(gt.ProgressSize);
 
 
-                gt.Status = user.SubtaskStatus.succeed.ToString();
+                gt.Status = user.SubtaskStatus.Succeeded.ToString();
             }
 
 
@@ -1060,13 +1060,13 @@ namespace DraviFen
         {
 
             // update consecutive failed tasks
-            if (gt.Status == user.SubtaskStatus.failed.ToString())
+            if (gt.Status == user.SubtaskStatus.Failed.ToString())
             {
 
                 OnSingleTaskFailed();
             }
             else
-            if (gt.Status == user.SubtaskStatus.skipped.ToString())
+            if (gt.Status == user.SubtaskStatus.Skipped.ToString())
             {
 
                 OnSingleTaskSkipped();

@@ -56,7 +56,7 @@ namespace DraviFen
 
         public bool IsExcluded(String FullPath, FileNode fn)
         {
-            return false;
+            return IsExcludedFolder(FullPath);
         }
         public bool IsExcludedFolder(String FullPath)
         {
