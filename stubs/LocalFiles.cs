@@ -130,7 +130,17 @@ namespace GladCoreLib
             w.Created += h;
             w.Changed += h;
             w.Deleted += h;
-            w.Renamed += (o, e) => subscriber.OnChange(e.ChangeType, Target(root, e.Name), Target(root, e.OldName));
+            w.Renamed += (o, e) =>
+            {
+                // As on Windows, only a new name in the same folder is a rename; a move is a delete and a create.
+                if (Path.GetDirectoryName(e.Name) == Path.GetDirectoryName(e.OldName))
+                    subscriber.OnChange(e.ChangeType, Target(root, e.Name), Target(root, e.OldName));
+                else
+                {
+                    subscriber.OnChange(WatcherChangeTypes.Deleted, Target(root, e.OldName), "");
+                    subscriber.OnChange(WatcherChangeTypes.Created, Target(root, e.Name), "");
+                }
+            };
             w.EnableRaisingEvents = true;
             lock (sWatchers) sWatchers.Add(w);
         }
