@@ -31,7 +31,7 @@ namespace DraviFen
         //-----------------------------
         public bool Initialize()
         {
-            SubscribeToFolderChanges();
+            SubscribeToFolderChanges(mTargetFolders);
 
             mBackupProcessor = BackupTaskProcessor.LoadCurrentProcessor(this);
             mBackupProcessor.StartBackupProcessWorker();
@@ -276,9 +276,9 @@ namespace DraviFen
         }
 
         //---------
-        private void SubscribeToFolderChanges()
+        private void SubscribeToFolderChanges(IEnumerable<TargetFolder> folders)
         {
-            foreach (TargetFolder f in mTargetFolders)
+            foreach (TargetFolder f in folders)
             {
                 if (String.IsNullOrEmpty(f.MonitorRootFolder))
                     continue;
@@ -403,7 +403,7 @@ namespace DraviFen
                 }
             }
             mTargetFolders.Add(tf1);
-            
+            SubscribeToFolderChanges(new[] { tf1 });
             tf1.ForceSync();
 
         }//AddTargetFolder

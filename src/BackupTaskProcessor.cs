@@ -228,6 +228,7 @@ namespace DraviFen
             mLastTaskRun.SaveAsLastRun();
             mCurrentTaskRun = new BackupTaskRun(mBackupSet);
             mCurrentTaskRun.BackupTaskStatus = GladBackupTaskStatus.INACTIVE;
+            mCurrentTaskRun.SaveAsCurrentRun();
             mLastRealSyncTime = DateTime.Now;
             mNextsnapShotName = null;
         }
@@ -730,6 +731,7 @@ namespace DraviFen
 
         private void SetNextStartTime()
         {
+            SetRunningTime(false);
         }
 
         public void SetRunningTime(bool End)

@@ -56,7 +56,8 @@ namespace DraviFen
             else if (ps.Length == 2) return new Result { Reason = "Bad parameter" };
             else values = new object[] { joined };
 
-            return (m.Invoke(mgr, values) as Result) ?? new Result { Success = true };
+            try { return (m.Invoke(mgr, values) as Result) ?? new Result { Success = true }; }
+            catch (TargetInvocationException ex) { return new Result { Reason = ex.InnerException.Message }; }
         }
 
         static string Answer(Result r)

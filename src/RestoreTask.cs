@@ -385,17 +385,15 @@ namespace DraviFen
             mTaskAudit = new TaskProcessAudit(TaskId.ToString());
             mTaskAudit.Initialize();
 
+            // initialize data
+            mSubTaskMgr = new BackupSyncSubTask(TaskId.ToString());
+            mSubTaskMgr.Initialize();
+
             if (TaskStatus == RestoreTaskStaus.completed)
             {
                 AuditI("Completed", SetName + "," + Snapshotname);
                 return;
             }
-
-
-
-            // initialize data
-            mSubTaskMgr = new BackupSyncSubTask(TaskId.ToString());
-            mSubTaskMgr.Initialize();
 
             // Create restore client
             mRestoreClient = new BackupClientAPI(

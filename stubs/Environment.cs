@@ -105,11 +105,17 @@ namespace GladCoreLib
 
         static bool Store()
         {
-            string tmp = sLoadedFrom + ".tmp";
-            File.WriteAllText(tmp, JsonConvert.SerializeObject(sTags));
-            File.Delete(sLoadedFrom);
-            File.Move(tmp, sLoadedFrom);
+            StoreFile(sLoadedFrom, sTags);
             return true;
+        }
+
+        // Writes a temporary file and moves it into place, so that a stop leaves the old content or the new.
+        internal static void StoreFile(string file, object value)
+        {
+            string tmp = file + ".tmp";
+            File.WriteAllText(tmp, JsonConvert.SerializeObject(value));
+            if (File.Exists(file)) File.Replace(tmp, file, null);
+            else File.Move(tmp, file);
         }
 
         public static List<NamedValue> GetUserSettings(string tag)

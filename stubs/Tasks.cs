@@ -85,7 +85,7 @@ namespace GladCoreLib
                 if (File.Exists(mFile)) mTasks = JsonConvert.DeserializeObject<List<GladSubtask>>(File.ReadAllText(mFile));
         }
 
-        void Store() { File.WriteAllText(mFile, JsonConvert.SerializeObject(mTasks)); }
+        void Store() { CSSettings.StoreFile(mFile, mTasks); }
 
         static List<T> Copy<T>(IEnumerable<GladSubtask> l) { return JsonConvert.DeserializeObject<List<T>>(JsonConvert.SerializeObject(l)); }
 
@@ -113,9 +113,15 @@ namespace GladCoreLib
             end = l.Count == 0 ? 0 : l.Max(t => t.SubtaskId);
         }
 
+        // start and end span the ids still queued, whatever their status, so that a caller that goes on
+        // from start finds the subtasks RestartTask makes pending again; count is that status's own.
         public void GetTaskStat(string status, ref long start, ref long end, ref long count)
         {
-            lock (this) Stat(mTasks.Where(t => t.Status == status).ToList(), ref start, ref end, ref count);
+            lock (this)
+            {
+                Stat(mTasks, ref start, ref end, ref count);
+                count = mTasks.Count(t => t.Status == status);
+            }
         }
 
         public void GetNonPeningTaskStat(ref long start, ref long end, ref long count)

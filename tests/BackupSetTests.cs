@@ -72,8 +72,10 @@ namespace DraviFen.Tests
             string id = env.AddSourceSet();
             env.Seed(id);
 
-            Ok(env.Mgr.AddSnapshot(id + "\nMy snapshot\nfalse"));
+            // After a restart the next run is a run of its own, listed beside the seeding run.
+            Ok(env.Reload().AddSnapshot(id + "\nMy snapshot\nfalse"));
             WaitFor(() => env.Snapshots(id).Any(s => (string)s["Name"] == "My snapshot"), "the named snapshot");
+            WaitFor(() => env.SuccessfulRuns(id) == 2, "both runs in the past runs");
         }
 
         [Fact]
@@ -119,7 +121,9 @@ namespace DraviFen.Tests
             Ok(env.Mgr.PauseBackupSet(id));
             Assert.Equal("0", Ok(env.Reload().PollBackupSetRun(id)));
             Ok(env.Mgr.ResumeBackupSet(id));
-            Assert.StartsWith("1|", Ok(env.Reload().PollBackupSetRun(id)));
+            // A daily set answers its next start time as soon as it is loaded.
+            Ok(env.Mgr.SaveBackupSetScheduleSettings("{\"BackupSetId\":\"" + id + "\",\"st\":0,\"stt\":" + (DateTime.Now.Hour + 3) % 24 + "}"));
+            Assert.Matches(@"^1\|in [23] hours$", Ok(env.Reload().PollBackupSetRun(id)));
         }
 
         [Fact]
@@ -167,6 +171,8 @@ namespace DraviFen.Tests
             env.Write("d.txt", "added", other);
             Ok(env.Mgr.AddTargetFolder(B64(id, Folder(other))));
             WaitFor(() => File.Exists(env.Live(id, "other/d.txt")), "the added folder in the depot");
+            env.Write("e.txt", "watched", other);
+            WaitFor(() => File.Exists(env.Live(id, "other/e.txt")), "a change in the added folder in the depot");
 
             Ok(env.Mgr.DeleteTargetFolder(id + "\n" + other));
             Assert.DoesNotContain(other, Ok(env.Reload().GetBackupSetTargetFolders(id)));

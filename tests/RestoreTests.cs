@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using GladCoreLib;
 using Newtonsoft.Json.Linq;
+using user;
 using Xunit;
 using static DraviFen.Tests.TestEnv;
 
@@ -73,20 +76,30 @@ namespace DraviFen.Tests
         }
 
         [Fact]
-        public void RestoreManagerStartResumesASavedTask()
+        public void RestoreManagerStartResumesATaskStoppedMidway()
         {
             TestEnv env = new TestEnv();
             string id;
             string snap = SeededSnapshot(env, out id);
             string target = Path.Combine(env.Root, "out");
+            Directory.CreateDirectory(Path.Combine(target, "sub"));
 
-            RestoreTask saved = new RestoreTask { DeviceId = Device, SetId = new Guid(id), SnapshotId = snap,
-                LocationType = RestoreLocationType.original, RestoreOption = RestoreExistFileOption.rename_new };
+            RestoreTask saved = new RestoreTask { DeviceId = Device, SetId = new Guid(id), SnapshotId = snap, TotalTaskCount = 2,
+                LocationType = RestoreLocationType.original, RestoreOption = RestoreExistFileOption.rename_new,
+                TaskStatus = RestoreTaskStaus.processing };
             saved.RestoreItemList.Add(new RestoreItem("src", true, saved.TaskId.ToString()) { OriginalPath = target });
             saved.Save(false);
+            // The queue as a stop leaves it: the first subtask Running, the second still Pending.
+            BackupSyncSubTask queue = new BackupSyncSubTask(saved.TaskId.ToString());
+            queue.AddSubTasks(new[] { "a.txt", "sub/b.txt" }.Select(f => new GladSubtask { TaskName = "restorefile",
+                TaskPara1 = "src/" + f, TaskPara2 = target + "\\" + f.Replace('/', '\\') }).ToList());
+            GladSubtask stopped = queue.GetSubTasks("Pending", 0, 1).Single();
+            stopped.Status = "Running";
+            queue.UpdateSubtaskStatus(new List<GladSubtask> { stopped });
 
             RestoreManager.Start();
             Assert.Equal("1|completed", env.WaitRestoreEnd(saved.TaskId.ToString()));
+            Assert.Equal("hello", File.ReadAllText(Path.Combine(target, "a.txt")));
             Assert.Equal("world", File.ReadAllText(Path.Combine(target, "sub", "b.txt")));
         }
 

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace DraviFen.Tests
@@ -29,11 +30,18 @@ namespace DraviFen.Tests
             string id = "0f4e2d7c-1b3a-4c5d-8e9f-a0b1c2d3e4f5";
             string set = "{\"sn\":\"Started\",\"si\":\"" + id + "\"}";
 
+            RestoreTask done = new RestoreTask { DeviceId = TestEnv.Device, TaskStatus = RestoreTaskStaus.completed };
+            done.Save(false);
+
+            // A command that throws is answered FAIL, and the start reads on.
             string[] first = RunStart(env, "AddNewBackupSet\t" + TestEnv.B64(set, TestEnv.Idle, TestEnv.Folder(env.Src))
-                + "\nGetAllBackupSetsString\nNoSuchCommand\n");
+                + "\nGetAllBackupSetsString\nNoSuchCommand\nPollRestoreTaskStatus\tnope\n"
+                + "GetRestoreSubTaskCountByStatus\t" + done.TaskId + "\tPending\nGetRestorePendingSubTasks\t" + done.TaskId + "\tPending\t10\n");
             Assert.Equal("OK\t", first[0]);
             Assert.Contains("\"Started\"", first[1]);
             Assert.StartsWith("FAIL\t", first[2]);
+            Assert.StartsWith("FAIL\tGuid", first[3]);
+            Assert.Equal(new[] { "OK\t0", "OK\t[]" }, first.Skip(4));
 
             string[] second = RunStart(env, "GetBackupSetTargetFolders\t" + id + "\n");
             Assert.Contains(Path.GetFileName(env.Src), second[0]);
