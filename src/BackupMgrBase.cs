@@ -167,7 +167,8 @@ namespace DraviFen
                     return rt;
                 }
 
-                string ret = Newtonsoft.Json.JsonConvert.SerializeObject(mBackupSets);
+                string ret;
+                lock (mBackupSetsLock) ret = Newtonsoft.Json.JsonConvert.SerializeObject(mBackupSets);
                 rt.Context = ret;
                 rt.Success = true;
             }

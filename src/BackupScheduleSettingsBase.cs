@@ -28,7 +28,7 @@ namespace DraviFen
 		public const int Schedule_Continously = 3;
 
 		public const int IntervalType_Minutes = 0;
-		public const int IntervalType_Hours = 0;
+		public const int IntervalType_Hours = 1;
 
 		[DataMember()]
 		[JsonProperty("st")]

@@ -323,7 +323,8 @@ namespace DraviFen
             mVMFilter.Add(".vmxf", ".vmxf");
             mVMFilter.Add(".vsv", ".vsv");
             mVMFilter.Add(".nvram", ".nvram");
-            mVMFilter.Add(".vud", ".xva");
+            mVMFilter.Add(".vud", ".vud");
+            mVMFilter.Add(".xva", ".xva");
             mBackupFilter.Add(".bck", ".bck");
             mBackupFilter.Add(".bkf", ".bkf");
             mBackupFilter.Add(".rbf", ".rbf");
@@ -395,7 +396,7 @@ namespace DraviFen
                 }
             }
 
-            string c = WOSSettings.GetString("DisablePutListPre");
+            string c = WOSSettings.GetString("DisablePutListEnd");
             if (!string.IsNullOrEmpty(c))
             {
                 string[] ss = c.Split(new char[] { ':' });
@@ -1920,11 +1921,11 @@ namespace DraviFen
                         }
                         else if (OldTarget == t.TaskPara1)
                         {
-                            if (t.TaskName == "ghostcreate")
+                            if (t.TaskName == "ghostcreate" || t.TaskName == "backupcreatefile")
                             {
                                 GTrace.TraceI("[bss][merge]rename ghost create:" + ChangeTarget + "," + OldTarget);
                                 mSubTasks.Remove(t);
-                                AddSubTask("backupcreatefile", ChangeTarget, OldTarget, FullChangeTarget);
+                                AddSubTask("backupcreatefile", ChangeTarget, FullChangeTarget, OldTarget);
                                 return;
                             }
                             else if (t.TaskName == "ghostchange")
@@ -1932,7 +1933,7 @@ namespace DraviFen
                                 GTrace.TraceI("[bss][merge]rename ghost change:" + ChangeTarget + "," + OldTarget);
                                 mSubTasks.Remove(t);
                                 AddSubTask("delete", OldTarget, ChangeTarget, FullChangeTarget);
-                                AddSubTask("backupfile", ChangeTarget, OldTarget, FullChangeTarget);
+                                AddSubTask("backupfile", ChangeTarget, FullChangeTarget, OldTarget);
                                 return;
                             }
                             break;
@@ -2031,7 +2032,8 @@ namespace DraviFen
                         {
                             GTrace.TraceI("[bss][merge]Add delete, move:" + ChangeTarget + "," + t.TaskPara1);
                             mSubTasks.Remove(t);
-                            AddSubTask("move", ChangeTarget, t.TaskPara1, "");
+                            AddSubTask("delete", ChangeTarget, FullChangeTarget, "");
+                            AddSubTask(t.TaskName, t.TaskPara1, t.TaskPara2, t.TaskPara3);
                             return;
                         }
                     }
@@ -2052,8 +2054,9 @@ namespace DraviFen
                             if (lastcreatefilename == lastdelfilename)
                             {
                                 mSubTasks.Remove(t);
-                                GTrace.TraceI("[bss][merge]Add delete, ignore original:" + ChangeTarget + "," + t.TaskPara1);
-                                AddSubTask(t.TaskName, ChangeTarget, t.TaskPara1, "");
+                                GTrace.TraceI("[bss][merge]Add delete, move:" + ChangeTarget + "," + t.TaskPara1);
+                                AddSubTask("delete", ChangeTarget, FullChangeTarget, "");
+                                AddSubTask(t.TaskName, t.TaskPara1, t.TaskPara2, t.TaskPara3);
                                 return;
                             }
                         }
@@ -2231,7 +2234,7 @@ namespace DraviFen
         private bool IsExcludedExt(string Ext)
         {
             string ext = Ext.ToLower();
-            if (ext.StartsWith("vbm_") && Ext.Contains("_tmp")) return true;
+            if (ext.StartsWith(".vbm_") && Ext.Contains("_tmp")) return true;
             if (ext.StartsWith(".ind") && Ext.Length > 12) return true;
             if (ext.StartsWith(".bak") && Ext.Length > 10) return true;
             if (ext.StartsWith(".dwl")) return true;

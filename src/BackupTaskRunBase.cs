@@ -203,7 +203,7 @@ namespace DraviFen
 		public string GetString ()
 		{
 			string str = JsonConvert.SerializeObject (this, Newtonsoft.Json.Formatting.Indented, new JsonSerializerSettings {
-				DefaultValueHandling = DefaultValueHandling.Ignore
+				DefaultValueHandling = DefaultValueHandling.Include
 			});
 
 			if (str.Length > 5000) {

@@ -973,7 +973,7 @@ namespace DraviFen
             {
                 gt.Status = user.SubtaskStatus.Failed.ToString();
             }
-            else
+            else if (gt.Status != user.SubtaskStatus.Skipped.ToString())
             {
                 this.OnSingleFileRestored(gt.ProgressSize);
 
@@ -1006,6 +1006,7 @@ namespace DraviFen
             {
 
                 AuditW("file", "[skipexist]" + gt.TaskPara1 + "===>" + gt.TaskPara2);
+                gt.Status = user.SubtaskStatus.Skipped.ToString();
                 return true;
             }
 
@@ -1153,7 +1154,7 @@ namespace DraviFen
                         break;
 
                     case RestoreLocationType.other:
-                        Dst = OtherLocation;
+                        Dst = LocalOSFileSys.BuildLocalPath(OtherLocation, ri.ItemPath.Trim(), true, false);
                         break;
                     default:
                         break;

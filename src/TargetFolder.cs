@@ -50,7 +50,7 @@ namespace DraviFen
         }
         public void TryAddExcludeFolder(String ef)
         {
-            if (ef.StartsWith(TargetFolderRoot + "/"))
+            if (ef.StartsWith(TargetFolderRoot + "\\"))
                 ExcludedFolderList.Add(new ExcludedFolder(ef));
         }
 

@@ -126,13 +126,15 @@ namespace GladCoreLib
         public static void SubscribeToFolderChange(string root, FolderChangeSubscriberInterface subscriber)
         {
             FileSystemWatcher w = new FileSystemWatcher(root) { IncludeSubdirectories = true };
-            FileSystemEventHandler h = (o, e) => subscriber.OnChange(e.ChangeType, Target(root, e.Name), "");
+            // Mono raises events on several threads at once; Windows hands them on one at a time.
+            FileSystemEventHandler h = (o, e) => { lock (w) subscriber.OnChange(e.ChangeType, Target(root, e.Name), ""); };
             w.Created += h;
             w.Changed += h;
             w.Deleted += h;
             w.Renamed += (o, e) =>
             {
                 // As on Windows, only a new name in the same folder is a rename; a move is a delete and a create.
+                lock (w)
                 if (Path.GetDirectoryName(e.Name) == Path.GetDirectoryName(e.OldName))
                     subscriber.OnChange(e.ChangeType, Target(root, e.Name), Target(root, e.OldName));
                 else

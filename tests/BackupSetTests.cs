@@ -63,6 +63,26 @@ namespace DraviFen.Tests
 
             WaitFor(() => File.Exists(env.Live(id, "src/sub/new.txt")) && !File.Exists(env.Live(id, "src/sub/b.txt"))
                 && File.ReadAllText(env.Live(id, "src/a.txt")) == "changed", "the changes in the depot");
+
+            // Events in the order the watcher hands them on, for files kept outside the watched folder: files
+            // created and renamed before the next commit, one gone by the time its creation is handled, a file
+            // copied into sub and then its original deleted, and a file changed before one of the same name is
+            // deleted elsewhere.
+            BackupTaskProcessor p = env.Mgr.GetBackupSetById(id).TaskProcessor;
+            string loose = Path.Combine(env.Root, "loose");
+            string renamed = env.Write("m.txt", "renamed", loose), copied = env.Write("sub/a.txt", "copied", loose);
+            p.OnChange(WatcherChangeTypes.Created, "src/n.txt", "", Path.Combine(loose, "n.txt"), "");
+            p.OnChange(WatcherChangeTypes.Renamed, "src/m.txt", "src/n.txt", renamed, Path.Combine(loose, "n.txt"));
+            p.OnChange(WatcherChangeTypes.Created, "src/k.txt", "", env.Write("k.txt", "kept", loose), "");
+            File.Move(Path.Combine(loose, "k.txt"), Path.Combine(loose, "l.txt"));
+            p.OnChange(WatcherChangeTypes.Renamed, "src/l.txt", "src/k.txt", Path.Combine(loose, "l.txt"), Path.Combine(loose, "k.txt"));
+            p.OnChange(WatcherChangeTypes.Created, "src/sub/a.txt", "", copied, "");
+            p.OnChange(WatcherChangeTypes.Deleted, "src/a.txt", "", Path.Combine(env.Src, "a.txt"), "");
+            p.OnChange(WatcherChangeTypes.Changed, "src/sub/new.txt", "", env.Write("new.txt", "edited", loose), "");
+            p.OnChange(WatcherChangeTypes.Deleted, "src/new.txt", "", Path.Combine(env.Src, "new.txt"), "");
+            WaitFor(() => File.Exists(env.Live(id, "src/m.txt")) && File.Exists(env.Live(id, "src/l.txt"))
+                && File.Exists(env.Live(id, "src/sub/a.txt")) && !File.Exists(env.Live(id, "src/a.txt")) && File.ReadAllText(env.Live(id, "src/sub/new.txt")) == "edited",
+                "the renamed, moved and edited files in the depot");
         }
 
         [Fact]

@@ -27,11 +27,12 @@ namespace DraviFen.Tests
             string snap = SeededSnapshot(env, out id);
             string target = Path.Combine(env.Root, "out");
 
+            // The item lands under the other folder by its cloud path.
             string task = env.Restore(id, snap, "2", target);
             Assert.Equal("1|completed", env.WaitRestoreEnd(task));
-            Assert.Equal("hello", File.ReadAllText(Path.Combine(target, "a.txt")));
-            Assert.Equal("world", File.ReadAllText(Path.Combine(target, "sub", "b.txt")));
-            TimeSpan drift = File.GetLastWriteTimeUtc(Path.Combine(target, "a.txt")) - File.GetLastWriteTimeUtc(Path.Combine(env.Src, "a.txt"));
+            Assert.Equal("hello", File.ReadAllText(Path.Combine(target, "src", "a.txt")));
+            Assert.Equal("world", File.ReadAllText(Path.Combine(target, "src", "sub", "b.txt")));
+            TimeSpan drift = File.GetLastWriteTimeUtc(Path.Combine(target, "src", "a.txt")) - File.GetLastWriteTimeUtc(Path.Combine(env.Src, "a.txt"));
             Assert.True(Math.Abs(drift.TotalSeconds) < 1, "restored time drifts by " + drift);
 
             Assert.Equal(2, (int)JObject.Parse(Ok(env.Mgr.GetRestoreTask(task)))["fc"]);
@@ -48,8 +49,8 @@ namespace DraviFen.Tests
 
             string task = env.Restore(id, snap, "2", target, "src/sub");
             Assert.Equal("1|completed", env.WaitRestoreEnd(task));
-            Assert.True(File.Exists(Path.Combine(target, "a.txt")));
-            Assert.False(Directory.Exists(Path.Combine(target, "sub")));
+            Assert.True(File.Exists(Path.Combine(target, "src", "a.txt")));
+            Assert.False(Directory.Exists(Path.Combine(target, "src", "sub")));
             Assert.Contains("[excluded]", Ok(env.Mgr.GetRestoreAudit(task)));
             JToken entry = JArray.Parse(Ok(env.Mgr.GetRestoreAuditEx(task + "\n0\n10"))).Single();
             Assert.Contains("src/sub", (string)entry["Trace"]);
@@ -68,7 +69,7 @@ namespace DraviFen.Tests
             env.Seed(id);
             Ok(env.Mgr.RetryRestoreTask(task));
             Assert.Equal("1|completed", env.WaitRestoreEnd(task));
-            Assert.Equal("hello", File.ReadAllText(Path.Combine(target, "a.txt")));
+            Assert.Equal("hello", File.ReadAllText(Path.Combine(target, "src", "a.txt")));
 
             Ok(env.Mgr.DeleteRestoreTask(task));
             Assert.False(env.Mgr.GetRestoreTask(task).Success);
@@ -111,7 +112,7 @@ namespace DraviFen.Tests
             string snap = SeededSnapshot(env, out id);
             string target = Path.Combine(env.Root, "out");
             // A folder stands where a.txt is restored, so that file fails.
-            Directory.CreateDirectory(Path.Combine(target, "a.txt"));
+            Directory.CreateDirectory(Path.Combine(target, "src", "a.txt"));
 
             string task = env.Restore(id, snap, "2", target);
             Assert.Equal("1|process_failed", env.WaitRestoreEnd(task));

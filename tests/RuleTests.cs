@@ -45,12 +45,12 @@ namespace DraviFen.Tests
             for (int o = 0; o < 4; o++)
             {
                 string target = Path.Combine(env.Root, options[o]);
-                env.Write("a.txt", "old", target);
+                env.Write("src/a.txt", "old", target);
                 tasks[o] = env.Restore(id, snap, o.ToString(), target);
             }
             foreach (string t in tasks) Assert.Equal("1|completed", env.WaitRestoreEnd(t));
 
-            Func<string, string, string> read = (o, f) => File.ReadAllText(Path.Combine(env.Root, o, f));
+            Func<string, string, string> read = (o, f) => File.ReadAllText(Path.Combine(env.Root, o, "src", f));
             Assert.Equal("old", read("rename_new", "a.txt"));
             Assert.Equal("hello", read("rename_new", "a (1).txt"));
             Assert.Equal("hello", read("rename_old", "a.txt"));
@@ -63,11 +63,16 @@ namespace DraviFen.Tests
         public void SeedingLeavesOutTemporaryLockAndProgramFiles()
         {
             TestEnv env = new TestEnv();
-            foreach (string f in new[] { "keep.txt", "x.tmp", "x.lck", "~$report.docx", "thumbs.db", "tool.exe" })
+            foreach (string f in new[] { "keep.txt", "x.tmp", "x.lck", "~$report.docx", "thumbs.db", "tool.exe", "draft_1.txt", "notes_draft", "x.old" })
                 env.Write(f, f);
+            // Names that begin with one of DisablePutListPre or end with one of DisablePutListEnd are left out.
+            Environment.SetEnvironmentVariable("DisablePutListPre", "draft");
+            Environment.SetEnvironmentVariable("DisablePutListEnd", ".old");
             string id = env.AddSet(Idle, Folder(env.Src));
+            Environment.SetEnvironmentVariable("DisablePutListPre", null);
+            Environment.SetEnvironmentVariable("DisablePutListEnd", null);
             env.Seed(id);
-            Assert.Equal(new[] { "keep.txt" }, Directory.GetFiles(env.Live(id, "src")).Select(Path.GetFileName));
+            Assert.Equal(new[] { "keep.txt", "notes_draft" }, Directory.GetFiles(env.Live(id, "src")).Select(Path.GetFileName).OrderBy(f => f));
 
             Environment.SetEnvironmentVariable("AllowBackupExes", "true");
             string withExes = env.AddSet(Idle, Folder(env.Src));
@@ -107,6 +112,8 @@ namespace DraviFen.Tests
 
             DateTime continuous = next("\"st\":3,\"bpi\":30");
             Assert.InRange(continuous, now.AddMinutes(28), now.AddMinutes(30));
+            DateTime hourly = next("\"st\":3,\"bpi\":2,\"ilt\":" + BackupScheduleSettingsBase.IntervalType_Hours);
+            Assert.InRange(hourly, now.AddMinutes(118), now.AddHours(2));
         }
     }
 }
