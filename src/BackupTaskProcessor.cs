@@ -697,13 +697,13 @@ namespace DraviFen
                 + now.ToString() + "," 
                 + NextBackupStartTime.ToLocalTime().ToString());
 
-            if (mBackupSet.ScheduleSettings.ScheduleType == 0 || mBackupSet.ScheduleSettings.ScheduleType == 2
-                || mBackupSet.ScheduleSettings.ScheduleType == 1)
+            if (mBackupSet.ScheduleSettings.ScheduleType == BackupScheduleSettings.Schedule_Daily || mBackupSet.ScheduleSettings.ScheduleType == BackupScheduleSettings.Schedule_Monthly
+                || mBackupSet.ScheduleSettings.ScheduleType == BackupScheduleSettings.Schedule_Weekly)
             {
                 if (now.Hour == NextBackupStartTime.Hour
                     && now.Day == NextBackupStartTime.Day) return true;
             }
-            else if (mBackupSet.ScheduleSettings.ScheduleType == 3)
+            else if (mBackupSet.ScheduleSettings.ScheduleType == BackupScheduleSettings.Schedule_Continously)
             {
                 if (now > NextBackupStartTime) return true;
             }
@@ -714,16 +714,16 @@ namespace DraviFen
         {
             SetRunningTime(true);
             DateTime now = DateTime.Now.ToLocalTime();
-            if (mBackupSet.ScheduleSettings.ScheduleType == 0)
+            if (mBackupSet.ScheduleSettings.ScheduleType == BackupScheduleSettings.Schedule_Daily)
             {
                 if (now.Hour != NextBackupStartTime.Hour) return true;
             }
-            else if (mBackupSet.ScheduleSettings.ScheduleType == 2 || mBackupSet.ScheduleSettings.ScheduleType == 1)
+            else if (mBackupSet.ScheduleSettings.ScheduleType == BackupScheduleSettings.Schedule_Monthly || mBackupSet.ScheduleSettings.ScheduleType == BackupScheduleSettings.Schedule_Weekly)
             {
                 if (now.Hour != NextBackupStartTime.Hour
                     || now.Day != NextBackupStartTime.Day) return true;
             }
-            else if (mBackupSet.ScheduleSettings.ScheduleType == 3)
+            else if (mBackupSet.ScheduleSettings.ScheduleType == BackupScheduleSettings.Schedule_Continously)
             {
                 return true;
             }
@@ -739,16 +739,16 @@ namespace DraviFen
         {
             switch (mBackupSet.ScheduleSettings.ScheduleType)
             {
-                case 0: //Daily
+                case BackupScheduleSettings.Schedule_Daily:
                     SetDailyRunningTime(End);
                     break;
-                case 1: //Weekly
+                case BackupScheduleSettings.Schedule_Weekly:
                     SetWeeklyRunningTime(End);
                     break;
-                case 2: //Monthly
+                case BackupScheduleSettings.Schedule_Monthly:
                     SetMonthlyRunningTime(End);
                     break;
-                case 3: //Continoues
+                case BackupScheduleSettings.Schedule_Continously:
                     SetContinousRunningTime(End);
                     break;
             }
@@ -861,7 +861,7 @@ namespace DraviFen
 
             if (End)
             {
-                if (IntervalType == 0)
+                if (IntervalType == BackupScheduleSettings.IntervalType_Minutes)
                 {
                     NextBackupStartTime = mLastCompleteTime.AddMinutes(Interval);
                     mNextStopTime = NextBackupStartTime.AddMinutes(2);
@@ -874,7 +874,7 @@ namespace DraviFen
             }
             else
             {
-                if (IntervalType == 0)
+                if (IntervalType == BackupScheduleSettings.IntervalType_Minutes)
                 {
                     NextBackupStartTime = mLastCompleteTime.AddMinutes(Interval);
                     mNextStopTime = NextBackupStartTime.AddMinutes(2);
