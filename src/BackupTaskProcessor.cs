@@ -1249,7 +1249,7 @@ namespace DraviFen
             long subtaskId = 0;
             long totalSize = 0;
             CurrentTaskRun.FailedCount = 0;
-            long count = (int)mSubTaskMgr.GetSubTaskCount();
+            long count = mSubTaskMgr.GetSubTaskCount();
             mSubTaskMgr.GetNonPeningTaskStat(ref subtaskId, ref subtaskId, ref totalSize);
             CurrentTaskRun.SyncWithDB(count, totalSize);
             bool f = InternalProcessSubTasks();
@@ -1261,7 +1261,7 @@ namespace DraviFen
                 mFinishSubTasks = new List<GladSubtask>();
             }
 
-            count = (int)mSubTaskMgr.GetSubTaskCount();
+            count = mSubTaskMgr.GetSubTaskCount();
             mSubTaskMgr.GetNonPeningTaskStat(ref subtaskId, ref subtaskId, ref totalSize);
             CurrentTaskRun.SyncWithDB(count, totalSize);
             if (count != 0) return false;
@@ -1323,7 +1323,7 @@ namespace DraviFen
                 mSubTaskMgr.GetNonPeningTaskStat(ref r1, ref r1, ref r2);
                 CurrentTaskRun.SyncWithDB(Pending + r2, r2);
                 CurrentTaskRun.SkipCount = 0;
-                CurrentTaskRun.FailedCount = (int)r2;
+                CurrentTaskRun.FailedCount = r2;
 
                 GTrace.TraceI("[Backup]taskstate, after restart:" + Start + "," + End + ","
                     + Pending + "," + Running + "," + r1 + "," + r2);

@@ -192,7 +192,7 @@ namespace DraviFen
                     Processed = TotalCount;
                 
 
-                return (int)(100.0 * Processed / (double)TotalCount);
+                return (int)(100.0 * Processed / TotalCount);
             }
             set
             {
@@ -707,7 +707,7 @@ namespace DraviFen
             long ActiveTasks = 0;
             long FailedTasks = 0;
             FailedCount = 0;
-            long TotalTasks = (int)mSubTaskMgr.GetSubTaskCount();
+            long TotalTasks = mSubTaskMgr.GetSubTaskCount();
             mSubTaskMgr.GetNonPeningTaskStat(ref ActiveTasks, ref ActiveTasks, ref FailedTasks);
             this.SyncWithDB(TotalTasks, FailedTasks);
 
@@ -728,7 +728,7 @@ namespace DraviFen
             }
 
 
-            TotalTasks = (int)mSubTaskMgr.GetSubTaskCount();
+            TotalTasks = mSubTaskMgr.GetSubTaskCount();
             mSubTaskMgr.GetNonPeningTaskStat(ref ActiveTasks, ref ActiveTasks, ref FailedTasks);
             this.SyncWithDB(TotalTasks, FailedTasks);
 
@@ -781,7 +781,7 @@ namespace DraviFen
 
                 // Mark failed directly
                 SkipCount =  0;
-                FailedCount = (int)TotalFinished;
+                FailedCount = TotalFinished;
 
                 AuditI("taskstate", "after restart:" + TotalPending + "," + TotalActive + "," + TotalCompleted + "," + TotalFailed + "," + TotalAssigned + "," + TotalFinished);
 
@@ -1016,7 +1016,7 @@ namespace DraviFen
          
 
 
-            user.Result r = ((ClientCoreSDKBase)mRestoreClient).DownloadFileFromCloud(gt, gt.TaskPara1, LocalPath, SnapshotId);
+            user.Result r = mRestoreClient.DownloadFileFromCloud(gt, gt.TaskPara1, LocalPath, SnapshotId);
             if (r==null)
             {
 
