@@ -1246,12 +1246,12 @@ namespace DraviFen
 		
         public bool ProcessSubTasks()
         {
-            long subtaskId = 0;
-            long totalSize = 0;
+            long assignedEnd = 0;
+            long assigned = 0;
             CurrentTaskRun.FailedCount = 0;
             long count = mSubTaskMgr.GetSubTaskCount();
-            mSubTaskMgr.GetNonPeningTaskStat(ref subtaskId, ref subtaskId, ref totalSize);
-            CurrentTaskRun.SyncWithDB(count, totalSize);
+            mSubTaskMgr.GetNonPeningTaskStat(ref assignedEnd, ref assignedEnd, ref assigned);
+            CurrentTaskRun.SyncWithDB(count, assigned);
             bool f = InternalProcessSubTasks();
             if (mAsyncHandler != null) mAsyncHandler.WaitAllDone();
 
@@ -1262,8 +1262,8 @@ namespace DraviFen
             }
 
             count = mSubTaskMgr.GetSubTaskCount();
-            mSubTaskMgr.GetNonPeningTaskStat(ref subtaskId, ref subtaskId, ref totalSize);
-            CurrentTaskRun.SyncWithDB(count, totalSize);
+            mSubTaskMgr.GetNonPeningTaskStat(ref assignedEnd, ref assignedEnd, ref assigned);
+            CurrentTaskRun.SyncWithDB(count, assigned);
             if (count != 0) return false;
             return true;
         }
@@ -1304,46 +1304,46 @@ namespace DraviFen
 
         protected bool InternalProcessSubTasks()
         {
-            long Start = 0, End = 0, Pending = 0, Running = 0, r1 = 0, r2 = 0;
+            long Start = 0, End = 0, Pending = 0, Running = 0, AssignedEnd = 0, Assigned = 0;
             mSubTaskMgr.GetTaskStat(SubtaskStatus.Pending.ToString(), ref Start, ref End, ref Pending);
-            mSubTaskMgr.GetNonPeningTaskStat(ref r1, ref r1, ref r2);
+            mSubTaskMgr.GetNonPeningTaskStat(ref AssignedEnd, ref AssignedEnd, ref Assigned);
             mSubTaskMgr.RestartTask();
             CurrentTaskRun.FailedCount = 0;
             CurrentTaskRun.SkipCount = 0;
 
             GTrace.TraceI("[Backup]taskstate"
-                + Start + "," + End + "," + Pending + "," + Running + "," + r1 + "," + r2);
+                + Start + "," + End + "," + Pending + "," + Running + "," + AssignedEnd + "," + Assigned);
 
             long current = Start;
             if (Pending == 0)
             {
-                if (r2 == 0) return true;
+                if (Assigned == 0) return true;
                 mSubTaskMgr.RestartTask();
                 mSubTaskMgr.GetTaskStat(SubtaskStatus.Pending.ToString(), ref Start, ref End, ref Pending);
-                mSubTaskMgr.GetNonPeningTaskStat(ref r1, ref r1, ref r2);
-                CurrentTaskRun.SyncWithDB(Pending + r2, r2);
+                mSubTaskMgr.GetNonPeningTaskStat(ref AssignedEnd, ref AssignedEnd, ref Assigned);
+                CurrentTaskRun.SyncWithDB(Pending + Assigned, Assigned);
                 CurrentTaskRun.SkipCount = 0;
-                CurrentTaskRun.FailedCount = r2;
+                CurrentTaskRun.FailedCount = Assigned;
 
                 GTrace.TraceI("[Backup]taskstate, after restart:" + Start + "," + End + ","
-                    + Pending + "," + Running + "," + r1 + "," + r2);
+                    + Pending + "," + Running + "," + AssignedEnd + "," + Assigned);
                 if (Pending == 0) return false;
             }
 
 
             List<GladSubtask> subtasks = null;
-            if (current < r1)
+            if (current < AssignedEnd)
             {
-                subtasks = mSubTaskMgr.GetSubTasks(SubtaskStatus.Pending.ToString(), current, r1);
+                subtasks = mSubTaskMgr.GetSubTasks(SubtaskStatus.Pending.ToString(), current, AssignedEnd);
                 if (subtasks == null)
                 {
                     AddProcessAudit(SeedDataAuditType.PROCESS_ERROR, "failed to enumerate subtasks:"
-                        + current + "," + r1);
+                        + current + "," + AssignedEnd);
                     return false;
                 }
                 ProcessSubtasks(subtasks);
                 if (mCurrentTaskRun.FailedCount > mMaxFailedTask) return false;
-                current = r1;
+                current = AssignedEnd;
             }
 
             int PickCount = 10;

@@ -704,12 +704,12 @@ namespace DraviFen
 
 
             // Before running restore operations, collect sub task statistics
-            long ActiveTasks = 0;
-            long FailedTasks = 0;
+            long AssignedEnd = 0;
+            long Assigned = 0;
             FailedCount = 0;
             long TotalTasks = mSubTaskMgr.GetSubTaskCount();
-            mSubTaskMgr.GetNonPeningTaskStat(ref ActiveTasks, ref ActiveTasks, ref FailedTasks);
-            this.SyncWithDB(TotalTasks, FailedTasks);
+            mSubTaskMgr.GetNonPeningTaskStat(ref AssignedEnd, ref AssignedEnd, ref Assigned);
+            this.SyncWithDB(TotalTasks, Assigned);
 
 
             // Process sub tasks
@@ -729,8 +729,8 @@ namespace DraviFen
 
 
             TotalTasks = mSubTaskMgr.GetSubTaskCount();
-            mSubTaskMgr.GetNonPeningTaskStat(ref ActiveTasks, ref ActiveTasks, ref FailedTasks);
-            this.SyncWithDB(TotalTasks, FailedTasks);
+            mSubTaskMgr.GetNonPeningTaskStat(ref AssignedEnd, ref AssignedEnd, ref Assigned);
+            this.SyncWithDB(TotalTasks, Assigned);
 
             if (TotalTasks != 0)
                 return false;
@@ -740,15 +740,15 @@ namespace DraviFen
 
         protected bool InternalProcessSubTasks()
         {
-            long TotalPending = 0;
-            long TotalActive = 0;
-            long TotalCompleted = 0;
+            long Start = 0;
+            long End = 0;
+            long Pending = 0;
             long TotalFailed = 0;
 
-            long TotalAssigned = 0;
-            long TotalFinished = 0;
-            mSubTaskMgr.GetTaskStat(user.SubtaskStatus.Pending.ToString(), ref TotalPending, ref TotalActive, ref TotalCompleted);
-            mSubTaskMgr.GetNonPeningTaskStat(ref TotalAssigned, ref TotalAssigned, ref TotalFinished);
+            long AssignedEnd = 0;
+            long Assigned = 0;
+            mSubTaskMgr.GetTaskStat(user.SubtaskStatus.Pending.ToString(), ref Start, ref End, ref Pending);
+            mSubTaskMgr.GetNonPeningTaskStat(ref AssignedEnd, ref AssignedEnd, ref Assigned);
 
 
             // First restart all expired tasks
@@ -758,16 +758,16 @@ namespace DraviFen
             FailedCount = 0;
             SkipCount = 0;
 
-            AuditI("Taskstate", TotalPending + "," + TotalActive + "," + TotalCompleted + "," + TotalFailed + "," + TotalAssigned + "," + TotalFinished);
+            AuditI("Taskstate", Start + "," + End + "," + Pending + "," + TotalFailed + "," + AssignedEnd + "," + Assigned);
 
 
-            long CurrentID = TotalPending;
+            long CurrentID = Start;
 
             // If all tasks are done, no need to query
-            if (TotalCompleted == 0)
+            if (Pending == 0)
             {
 
-                if (TotalFinished == 0)
+                if (Assigned == 0)
                     return true;
 
                 // If no pending tasks, try restart all tasks
@@ -775,18 +775,18 @@ namespace DraviFen
 
 
                 // recompute status
-                mSubTaskMgr.GetTaskStat(user.SubtaskStatus.Pending.ToString(), ref TotalPending, ref TotalActive, ref TotalCompleted);
-                mSubTaskMgr.GetNonPeningTaskStat(ref TotalAssigned, ref TotalAssigned, ref TotalFinished);
-                SyncWithDB(TotalCompleted + TotalFinished, TotalFinished);
+                mSubTaskMgr.GetTaskStat(user.SubtaskStatus.Pending.ToString(), ref Start, ref End, ref Pending);
+                mSubTaskMgr.GetNonPeningTaskStat(ref AssignedEnd, ref AssignedEnd, ref Assigned);
+                SyncWithDB(Pending + Assigned, Assigned);
 
                 // Mark failed directly
                 SkipCount =  0;
-                FailedCount = TotalFinished;
+                FailedCount = Assigned;
 
-                AuditI("taskstate", "after restart:" + TotalPending + "," + TotalActive + "," + TotalCompleted + "," + TotalFailed + "," + TotalAssigned + "," + TotalFinished);
+                AuditI("taskstate", "after restart:" + Start + "," + End + "," + Pending + "," + TotalFailed + "," + AssignedEnd + "," + Assigned);
 
 
-                if (TotalCompleted == 0)
+                if (Pending == 0)
                     return false;
 
             }
@@ -797,15 +797,15 @@ namespace DraviFen
 
             // First query assigned tasks
 
-            if (CurrentID < TotalAssigned)
+            if (CurrentID < AssignedEnd)
             {
 
 
-                SubTaskArray = mSubTaskMgr.GetSubTasks(user.SubtaskStatus.Pending.ToString(), CurrentID, TotalAssigned);
+                SubTaskArray = mSubTaskMgr.GetSubTasks(user.SubtaskStatus.Pending.ToString(), CurrentID, AssignedEnd);
 
                 if (SubTaskArray == null)
                 {
-                    AuditE("Process", "failed to enumerate subtasks:" + CurrentID + "," + TotalAssigned);
+                    AuditE("Process", "failed to enumerate subtasks:" + CurrentID + "," + AssignedEnd);
                     return false;
                 }
 
@@ -820,7 +820,7 @@ namespace DraviFen
                 }
 
                 // advance current id
-                CurrentID = TotalAssigned;
+                CurrentID = AssignedEnd;
 
             }
 
@@ -828,7 +828,7 @@ namespace DraviFen
 
             // Now query un-assigned tasks in bactches
             int BatchSize = 10;
-            while (CurrentID < TotalActive + 1)
+            while (CurrentID < End + 1)
             {
 
                 if (Paused==true)

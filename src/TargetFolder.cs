@@ -141,9 +141,9 @@ namespace DraviFen
             }
 
 
-            foreach (FileNode ell in dr.Contents)
+            foreach (FileNode fn in dr.Contents)
             {
-                string ChangeTarget = TargetFolderRoot + "\\" + ell.Key;
+                string ChangeTarget = TargetFolderRoot + "\\" + fn.Key;
                 OnChange( WatcherChangeTypes.Created, ChangeTarget,"");
             }
         }//ForceSync()
