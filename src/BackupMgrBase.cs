@@ -167,9 +167,7 @@ namespace DraviFen
                     return rt;
                 }
 
-                string ret;
-                lock (mBackupSetsLock) ret = Newtonsoft.Json.JsonConvert.SerializeObject(mBackupSets);
-                rt.Context = ret;
+                lock (mBackupSetsLock) rt.Context = Newtonsoft.Json.JsonConvert.SerializeObject(mBackupSets);
                 rt.Success = true;
             }
             catch (Exception ex)
@@ -220,8 +218,7 @@ namespace DraviFen
                     DirResult = new DirResult();
 
 
-                string  ret = Newtonsoft.Json.JsonConvert.SerializeObject(DirResult);
-                rt.Context = ret;
+                rt.Context = Newtonsoft.Json.JsonConvert.SerializeObject(DirResult);
                 rt.Success = true;
             }
             catch (Exception ex)
@@ -253,8 +250,7 @@ namespace DraviFen
                 if (ListRuns == null)
                     ListRuns = new List<BackupTaskRun>();
 
-                string ret = Newtonsoft.Json.JsonConvert.SerializeObject(ListRuns);
-                rt.Context = ret;
+                rt.Context = Newtonsoft.Json.JsonConvert.SerializeObject(ListRuns);
                 rt.Success = true;
             }
             catch (Exception ex)
@@ -279,8 +275,7 @@ namespace DraviFen
                 if (ListTasks == null)
                     ListTasks = new List<RestoreTask>();
 
-                string ret = Newtonsoft.Json.JsonConvert.SerializeObject(ListTasks);
-                rt.Context = ret;
+                rt.Context = Newtonsoft.Json.JsonConvert.SerializeObject(ListTasks);
                 rt.Success = true;
             }
             catch (Exception ex)
@@ -322,8 +317,7 @@ namespace DraviFen
                 if (ListSubTasks == null)
                     ListSubTasks = new List<SubTask>();
 
-                string ret = Newtonsoft.Json.JsonConvert.SerializeObject(ListSubTasks);
-                rt.Context = ret;
+                rt.Context = Newtonsoft.Json.JsonConvert.SerializeObject(ListSubTasks);
                 rt.Success = true;
             }
             catch (Exception ex)
@@ -429,8 +423,7 @@ namespace DraviFen
                 }
 
 
-                string ret = Newtonsoft.Json.JsonConvert.SerializeObject(snapshosts);
-                rt.Context = ret;
+                rt.Context = Newtonsoft.Json.JsonConvert.SerializeObject(snapshosts);
                 rt.Success = true;
             }
             catch (Exception ex)
@@ -506,8 +499,7 @@ namespace DraviFen
                     snapshosts = new List<Snapshot>();
                 }
 
-                string ret = Newtonsoft.Json.JsonConvert.SerializeObject(snapshosts);
-                rt.Context = ret;
+                rt.Context = Newtonsoft.Json.JsonConvert.SerializeObject(snapshosts);
                 rt.Success = true;
             }
             catch (Exception ex)
@@ -566,8 +558,7 @@ namespace DraviFen
                     DirResult.Reason = FAILED_REASON.CANNOT_LIST_SNAPSHOT_DIR.ToString();
                 }
 
-                string ret = Newtonsoft.Json.JsonConvert.SerializeObject(DirResult);
-                rt.Context = ret;
+                rt.Context = Newtonsoft.Json.JsonConvert.SerializeObject(DirResult);
                 rt.Success = true;
             }
             catch (Exception ex)
@@ -597,8 +588,7 @@ namespace DraviFen
 
 
                 BackupSetStatus status = new BackupSetStatus(bs);
-                string ret = Newtonsoft.Json.JsonConvert.SerializeObject(status);
-                rt.Context = ret;
+                rt.Context = Newtonsoft.Json.JsonConvert.SerializeObject(status);
                 rt.Success = true;
             }
             catch (Exception ex)
@@ -707,8 +697,7 @@ namespace DraviFen
                     return rt;
                 }
 
-                string ret = Newtonsoft.Json.JsonConvert.SerializeObject(bs.ScheduleSettings);
-                rt.Context = ret;
+                rt.Context = Newtonsoft.Json.JsonConvert.SerializeObject(bs.ScheduleSettings);
                 rt.Success = true;
             }
             catch (Exception ex)
@@ -739,8 +728,7 @@ namespace DraviFen
                 if (tfs == null)
                     tfs = new List<TargetFolder>();
 
-                string ret = Newtonsoft.Json.JsonConvert.SerializeObject(tfs);
-                rt.Context = ret;
+                rt.Context = Newtonsoft.Json.JsonConvert.SerializeObject(tfs);
                 rt.Success = true;
             }
             catch (Exception ex)

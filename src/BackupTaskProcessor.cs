@@ -929,8 +929,7 @@ namespace DraviFen
             Result r1 = new Result();
             AddProcessAudit(SeedDataAuditType.PROCESS, "Process seeding task" + SetName);
 
-            int cnt = 3;
-            for (int i = 0; i < cnt; ++i)
+            for (int i = 0; i < 3; ++i)
             {
                 r1.Success = ProcessSubTasks();
                 if (r1.Success)

@@ -896,7 +896,7 @@ namespace DraviFen
             if (subtasks.Count != 0)
             {
                 foreach (user.GladSubtask gt in subtasks)
-                    gt.Status = user.SubtaskStatus.Running.ToString(); ;
+                    gt.Status = user.SubtaskStatus.Running.ToString();
 
                 mSubTaskMgr.UpdateSubtaskStatus(subtasks);
 
@@ -1186,8 +1186,7 @@ namespace DraviFen
 
                     return LocalPath;
                 case RestoreExistFileOption.rename_new:
-                    string NewPath = LocalOSFileSys.GetDupFileName(LocalPath);
-                    return NewPath;
+                    return LocalOSFileSys.GetDupFileName(LocalPath);
 
                 case RestoreExistFileOption.rename_old:
 

@@ -19,8 +19,7 @@ namespace DraviFen
 
 		public static string ZipToString(string str) {
 			var bytes = Zip(str);
-			var ss = Convert.ToBase64String (bytes);
-			return ss;
+			return Convert.ToBase64String (bytes);
 
 		}
 
