@@ -697,7 +697,8 @@ namespace DraviFen
                 + now.ToString() + "," 
                 + NextBackupStartTime.ToLocalTime().ToString());
 
-            if (mBackupSet.ScheduleSettings.ScheduleType == BackupScheduleSettings.Schedule_Daily || mBackupSet.ScheduleSettings.ScheduleType == BackupScheduleSettings.Schedule_Monthly
+            if (mBackupSet.ScheduleSettings.ScheduleType == BackupScheduleSettings.Schedule_Daily
+                || mBackupSet.ScheduleSettings.ScheduleType == BackupScheduleSettings.Schedule_Monthly
                 || mBackupSet.ScheduleSettings.ScheduleType == BackupScheduleSettings.Schedule_Weekly)
             {
                 if (now.Hour == NextBackupStartTime.Hour
@@ -718,7 +719,8 @@ namespace DraviFen
             {
                 if (now.Hour != NextBackupStartTime.Hour) return true;
             }
-            else if (mBackupSet.ScheduleSettings.ScheduleType == BackupScheduleSettings.Schedule_Monthly || mBackupSet.ScheduleSettings.ScheduleType == BackupScheduleSettings.Schedule_Weekly)
+            else if (mBackupSet.ScheduleSettings.ScheduleType == BackupScheduleSettings.Schedule_Monthly
+                || mBackupSet.ScheduleSettings.ScheduleType == BackupScheduleSettings.Schedule_Weekly)
             {
                 if (now.Hour != NextBackupStartTime.Hour
                     || now.Day != NextBackupStartTime.Day) return true;
